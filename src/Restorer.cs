@@ -157,7 +157,7 @@ namespace IxleVio
                 DtdProcessing = DtdProcessing.Parse
             };
             XmlDocument doc = new XmlDocument();
-            using (FileStream input = new FileStream(filePath, FileMode.Open))
+            using (FileStream input = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             {
                 // .xmlx files are decrypted into memory and then gunzipped; .xml files are read
                 // straight from disk.

@@ -65,6 +65,11 @@ namespace IxleVio.Tests
             Dictionary<string, bool> rows = restorer.GridContacts.ToDictionary(r => r.ContactColumn, r => r.CbColumn);
             Assert.Equal(new Dictionary<string, bool> { { "Dave Moss", true }, { "Carol King", true }, { "Bob Stone", false }, { "eve@example.com", true } }, rows);
             Assert.EndsWith(".xmlx", restorer.GridContacts.Single(r => r.ContactColumn == "Dave Moss").Path);
+
+            using (new FileStream(Path.Combine(_backups, "carol.xml"), FileMode.Open, FileAccess.Write, FileShare.Read))
+            {
+                Assert.Equal(4, new Restorer(_form).GridContacts.Count);
+            }
         }
 
         [Fact]
