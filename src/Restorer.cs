@@ -137,7 +137,7 @@ namespace IxleVio
             // aborts the whole load.
             foreach (KeyValuePair<string, bool> file in files)
             {
-                Google.Contacts.Contact cont = GetContactFromFiles(file.Key, file.Value);
+                Google.Contacts.Contact cont = GetContactFromFile(file.Key, file.Value);
                 outVal.Add(cont);
                 contactsDict.Add(cont, file.Key);
                 contactsDictByPath.Add(file.Key, cont);
@@ -146,7 +146,7 @@ namespace IxleVio
             return outVal;
         }
 
-        private static Google.Contacts.Contact GetContactFromFiles(string filePath, bool isFileEncrypted)
+        private static Google.Contacts.Contact GetContactFromFile(string filePath, bool isFileEncrypted)
         {
 
             // With XmlResolver null, external resources named by the file are not fetched, while
@@ -252,7 +252,7 @@ namespace IxleVio
                     AddContactEvent(contact, node);
                     break;
                 case "gContact:relation":
-                    AddContactReleation(contact, node);
+                    AddContactRelation(contact, node);
                     break;
                 case "gContact:userDefinedField":
                     AddContactUserField(contact, node);
@@ -490,7 +490,7 @@ namespace IxleVio
             contact.ContactEntry.Events.Add(new Event { Relation = rel, When = new When(when, DateTime.MinValue, true) });
         }
 
-        private static void AddContactReleation(Google.Contacts.Contact contact, XmlNode node)
+        private static void AddContactRelation(Google.Contacts.Contact contact, XmlNode node)
         {
             string rel = GetAttr(node, "rel");
 
@@ -606,13 +606,13 @@ namespace IxleVio
 
         /// <summary>
         /// Returns the value of the first attribute whose qualified name equals the given name, or
-        /// null; the parameter is named rel but any attribute name works.
+        /// null.
         /// </summary>
-        private static string GetAttr(XmlNode node, string rel)
+        private static string GetAttr(XmlNode node, string name)
         {
             foreach (XmlNode node1 in node.Attributes)
             {
-                if (node1.Name == rel)
+                if (node1.Name == name)
                 {
                     return node1.Value;
                 }
