@@ -376,9 +376,7 @@ namespace IxleVio
                 return;
             }
 
-            EMail eMail = new EMail(address, rel) {Primary = primary};
-
-            contact.Emails.Add(eMail);
+            contact.Emails.Add(new EMail(address, rel) { Primary = primary });
         }
 
         /// <summary>
@@ -410,9 +408,7 @@ namespace IxleVio
                 return;
             }
 
-            IMAddress im = new IMAddress(address) { Protocol = protocol, Rel = rel };
-
-            contact.IMs.Add(im);
+            contact.IMs.Add(new IMAddress(address) { Protocol = protocol, Rel = rel });
         }
 
         /// <summary>
@@ -430,9 +426,7 @@ namespace IxleVio
                 return;
             }
 
-            PhoneNumber phone = new PhoneNumber(num) { Rel = rel };
-
-            contact.Phonenumbers.Add(phone);
+            contact.Phonenumbers.Add(new PhoneNumber(num) { Rel = rel });
         }
 
         /// <summary>
@@ -557,9 +551,7 @@ namespace IxleVio
                 }
             }
 
-            GroupMembership member = new GroupMembership { HRef = href };
-
-            contact.GroupMembership.Add(member);
+            contact.GroupMembership.Add(new GroupMembership { HRef = href });
         }
         /// <summary>
         /// Fills subfolders first, then this folder's own files; each value is true for encrypted
@@ -628,8 +620,7 @@ namespace IxleVio
                 UseSSL = settings.UseSsl
             };
 
-            ContactsRequest request = new ContactsRequest(requestSettings) { Service = service };
-            return request;
+            return new ContactsRequest(requestSettings) { Service = service };
 
         }
 
